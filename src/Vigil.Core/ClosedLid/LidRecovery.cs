@@ -104,7 +104,7 @@ public sealed class HeartbeatMonitor
     /// <summary>
     /// The App beats once a second; a UI thread busy for half a minute is not taken for frozen.
     /// </summary>
-    public static readonly TimeSpan SuspectAfter = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan SuspectAfter = TimeSpan.FromSeconds(30);
 
     /// <summary>
     /// The last wait for a heartbeat once the owner is suspect.

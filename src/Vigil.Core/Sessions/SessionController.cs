@@ -36,7 +36,7 @@ public sealed record SessionNotice(string Text, NoticeLevel Level);
 /// </summary>
 public sealed class SessionController
 {
-    public static readonly TimeSpan ExtendStep = TimeSpan.FromMinutes(15);
+    private static readonly TimeSpan ExtendStep = TimeSpan.FromMinutes(15);
 
     private readonly IClock _clock;
     private readonly SettingsService _settings;

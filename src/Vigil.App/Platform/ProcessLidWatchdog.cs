@@ -71,6 +71,8 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
         // This clears a Stop left set by an earlier Disarm. Otherwise the new watchdog would exit
         // immediately.
         _stop.Reset();
+        // A watchdog that exited on its own leaves its Process object, and with it a handle.
+        _process?.Dispose();
         try
         {
             _process = Process.Start(new ProcessStartInfo(
@@ -89,8 +91,12 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
 
     public void Disarm()
     {
-        // Disarm only signals; the watchdog exits on its own.
+        // The watchdog exits on its own once it sees Stop. Waiting for that keeps a following Arm
+        // from resetting Stop under a watchdog still starting, which would leave two watchdogs
+        // sharing the auto-reset heartbeat, so that one sees silence and kills this process.
         _stop?.Set();
+        _process?.WaitForExit();
+        _process?.Dispose();
         _process = null;
     }
 

@@ -24,7 +24,7 @@ internal sealed class TrayIcon : IDisposable
     /// <summary>
     /// This is read each time the menu opens, so the toggle label follows the current state.
     /// </summary>
-    private readonly Func<(bool Active, string StopText)> _menuState;
+    private readonly Func<(bool Active, string StartText)> _menuState;
     private readonly HwndSource _window;
     private readonly int _taskbarCreatedMessage;
     private readonly nint _idleIcon;
@@ -36,7 +36,7 @@ internal sealed class TrayIcon : IDisposable
     private static readonly TimeSpan DuplicateWindow = TimeSpan.FromSeconds(30);
     private bool _disposed;
 
-    public TrayIcon(Func<(bool Active, string StopText)> menuState)
+    public TrayIcon(Func<(bool Active, string StartText)> menuState)
     {
         _menuState = menuState;
 
@@ -163,7 +163,7 @@ internal sealed class TrayIcon : IDisposable
 
     private void ShowMenu(int x, int y)
     {
-        (bool active, string stopText) = _menuState();
+        (bool active, string startText) = _menuState();
         nint menu = TrayNative.CreatePopupMenu();
         if (menu == IntPtr.Zero)
         {
@@ -173,7 +173,7 @@ internal sealed class TrayIcon : IDisposable
         try
         {
             TrayNative.AppendMenu(menu, TrayNative.MfString, CmdOpen, "&Open Keeplit");
-            TrayNative.AppendMenu(menu, TrayNative.MfString, CmdToggle, active ? "S&top session" : stopText);
+            TrayNative.AppendMenu(menu, TrayNative.MfString, CmdToggle, active ? "S&top session" : startText);
             TrayNative.AppendMenu(menu, TrayNative.MfSeparator, 0, null);
             TrayNative.AppendMenu(menu, TrayNative.MfString, CmdQuit, "&Quit Keeplit");
             TrayNative.SetMenuDefaultItem(menu, CmdOpen, 0);

@@ -100,7 +100,7 @@ namespace Vigil.App
                 {
                     var what = plan.Mode switch
                     {
-                        SessionMode.Duration => $"{TimeFormat.Describe(plan.Duration!.Value)}",
+                        SessionMode.Duration => TimeFormat.Describe(plan.Duration!.Value),
                         SessionMode.Until => $"until {Local(plan.EndTime!.Value):t}",
                         _ => "until stopped"
                     };
@@ -156,7 +156,7 @@ namespace Vigil.App
             // current culture's short time format.
             var endTime = remembered && s.LastEndTime != null &&
                           TimeOnly.TryParseExact(s.LastEndTime, "HH:mm", CultureInfo.InvariantCulture,
-                              System.Globalization.DateTimeStyles.None, out var parsed)
+                              DateTimeStyles.None, out var parsed)
                            ? parsed
                            : DefaultEndTime();
             EndTimeBox.Text = endTime.ToString("t", CultureInfo.CurrentCulture);
@@ -175,7 +175,7 @@ namespace Vigil.App
             // 20%.
             BatteryCutoffCombo.SelectedItem = BatteryCutoffCombo.Items.Cast<ComboBoxItem>()
                 .FirstOrDefault(i => (int)i.Tag! == s.BatteryCutoffPercent)
-                ?? (object)BatteryCutoffCombo.Items[3];
+                ?? BatteryCutoffCombo.Items[3];
             RememberDurationCheck.IsChecked = s.RememberLastDuration;
 
             ClosedLidCheck.IsChecked = s.ClosedLidEnabled;
@@ -399,7 +399,7 @@ namespace Vigil.App
             SetCheckedQuietly(box, false);
             // The prompt opens after the current Checked event finishes. Running it inside the
             // event would show a modal dialog while the toggle is still being processed.
-            Dispatcher.BeginInvoke(new System.Action(() =>
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (DisclosureDialog.Confirm(this, disclosure()))
                 {
@@ -591,7 +591,7 @@ namespace Vigil.App
             if (snap.RemainingAt(now) is { } remaining)
             {
                 CountdownText.Text = TimeFormat.Countdown(remaining) + " left";
-                AutomationPropertiesSetName(CountdownText, TimeFormat.Describe(remaining) + " remaining");
+                SetAutomationName(CountdownText, TimeFormat.Describe(remaining) + " remaining");
                 CountdownRow.Visibility = Visibility.Visible;
 
                 var total = snap.EndsAt!.Value - snap.StartedAt!.Value;
@@ -605,7 +605,7 @@ namespace Vigil.App
                 if (snap.IsActive && snap.StartedAt is { } started)
                 {
                     CountdownText.Text = "Running for " + TimeFormat.Countdown(now - started);
-                    AutomationPropertiesSetName(CountdownText, "Running for " + TimeFormat.Describe(now - started));
+                    SetAutomationName(CountdownText, "Running for " + TimeFormat.Describe(now - started));
                     CountdownRow.Visibility = Visibility.Visible;
                     // Open-ended sessions have no fraction, so the ring is drawn full.
                     SetRing(1);
@@ -675,7 +675,7 @@ namespace Vigil.App
             RingArc.Data = fraction <= 0 ? null : geometry;
         }
 
-        private static void AutomationPropertiesSetName(DependencyObject element, string name)
+        private static void SetAutomationName(DependencyObject element, string name)
         {
             System.Windows.Automation.AutomationProperties.SetName(element, name);
         }
@@ -706,7 +706,7 @@ namespace Vigil.App
         private void DismissMessage_Click(object? sender, RoutedEventArgs? e)
         {
             ClearMessage();
-            (StartButton.IsEnabled ? (Control)StartButton : StopButton).Focus();
+            (StartButton.IsEnabled ? StartButton : StopButton).Focus();
         }
 
         public void ShowPanel()
@@ -737,7 +737,7 @@ namespace Vigil.App
                 AnchorToTray();
             }
             Activate();
-            (StartButton.IsEnabled ? (Control)StartButton : StopButton).Focus();
+            (StartButton.IsEnabled ? StartButton : StopButton).Focus();
         }
 
         private bool _anchoredToTray;

@@ -1,5 +1,7 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -24,8 +26,8 @@ namespace Vigil.App
         /// Must carry the same key set as HighContrast; Apply looks up each HighContrast key in
         /// this table.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Color> Dark =
-            new System.Collections.Generic.Dictionary<string, Color>
+        private static readonly Dictionary<string, Color> Dark =
+            new Dictionary<string, Color>
             {
                 ["WindowBrush"] = C("#0F1412"),
                 ["CardBrush"] = C("#16201B"),
@@ -69,8 +71,8 @@ namespace Vigil.App
         /// Held as factories so each Apply reads the current system brushes rather than values
         /// captured at type load.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Func<Brush>> HighContrast =
-            new System.Collections.Generic.Dictionary<string, Func<Brush>>
+        private static readonly Dictionary<string, Func<Brush>> HighContrast =
+            new Dictionary<string, Func<Brush>>
             {
                 ["WindowBrush"] = () => SystemColors.WindowBrush,
                 ["CardBrush"] = () => SystemColors.WindowBrush,
@@ -112,7 +114,7 @@ namespace Vigil.App
 
         // The light palette, captured once from the dictionary's original
         // values on the first Apply so it can be restored later.
-        private static System.Collections.Generic.Dictionary<string, object> _light;
+        private static Dictionary<string, object> _light;
 
         public static void Apply(ResourceDictionary resources)
         {
@@ -121,8 +123,7 @@ namespace Vigil.App
                 // Every key is read once, so the light snapshot holds whatever the dictionary had
                 // at that moment; a key missing from it is stored as null and later written back
                 // as null.
-                _light = System.Linq.Enumerable.ToDictionary(
-                    HighContrast.Keys, k => k, k => resources[k]);
+                _light = HighContrast.Keys.ToDictionary(k => k, k => resources[k]);
             }
             // Recomputed on every Apply, so calling it again after a system setting change
             // switches modes.

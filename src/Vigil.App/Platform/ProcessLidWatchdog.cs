@@ -141,7 +141,7 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
         using Process identityOwner = owner;
         // This waits on the owner's own process handle, not its PID. The handle belongs to
         // identityOwner, hence ownsHandle: false.
-        using var ownerIdentity = new ManualResetEvent(false)
+        using var ownerExited = new ManualResetEvent(false)
         {
             SafeWaitHandle = new SafeWaitHandle(owner.Handle, ownsHandle: false),
         };
@@ -151,7 +151,7 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
             // WaitAny reports the lowest signalled index, so an owner exit outranks stop and
             // heartbeat. A timeout falls through to the silence check.
             int signal = WaitHandle.WaitAny(
-                new WaitHandle[] { ownerIdentity, stop, alive },
+                new WaitHandle[] { ownerExited, stop, alive },
                 TimeSpan.FromSeconds(5));
             if (signal == 0)
             {
@@ -174,7 +174,7 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
             // One grace wait follows. A late heartbeat, stop or exit still wins before the owner
             // is treated as frozen.
             int grace = WaitHandle.WaitAny(
-                new WaitHandle[] { ownerIdentity, stop, alive },
+                new WaitHandle[] { ownerExited, stop, alive },
                 HeartbeatMonitor.Grace);
             if (grace == 2)
             {
@@ -241,12 +241,11 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
         // This allows up to 10 attempts about 1 s apart.
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            int result = RestoreIfOwned(ownerPid, guard, journal);
-            if (result == 0)
+            if (RestoreIfOwned(ownerPid, guard, journal) == 0)
             {
                 return 0;
             }
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
         }
         return 1;
     }
@@ -272,8 +271,7 @@ internal sealed class ProcessLidWatchdog : ILidWatchdog, IDisposable
             return 1;
         }
 
-        bool restored = guard.Restore().Succeeded;
-        return restored
+        return guard.Restore().Succeeded
             ? 0
             : 1;
     }
